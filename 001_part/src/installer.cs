@@ -15,21 +15,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 
-/// <summary>
-/// Expected hashes as 64-character uppercase hex strings, indexed the same way as Engine's file
-/// list and the resources "r0" to "r3".
-/// </summary>
-internal class Hashes
-{
-  public static string[] values = new string[]
-  {
-    "093C79B437CD0E4E5A087A1DAD375AE10D61D31ABA180939618FE07B8F5735DD",
-    "3C3E3C66C08C5F489C2C17E0ED437BF569AD02231A08772961C907BDCB0C6159",
-    "BCEFE0150743C06BE588504E2DF693A4235421C3B03B51DB52F238085A1F77A4",
-    "5DF45494CC2A68F8C25CC869C690A1FD8F6058BAEE153B1103573933C4E838D0"
-  };
-}
-
 internal static class Engine
 {
   /// <summary>
@@ -43,9 +28,9 @@ internal static class Engine
   public static bool ru = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ru";
   static string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
   static string program = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-  public static readonly string standard = Path.Combine(common, "VST3");
+  public static readonly string standard = Path.GetFullPath(Path.Combine(common, "VST3"));
   public static string bundle = Path.Combine(standard, "garvitra.vst3");
-  static string app = Path.Combine(program, @"garvitra\Acoustic");
+  static string app = Path.GetFullPath(Path.Combine(program, @"garvitra\Acoustic"));
   /// <summary>
   /// Starts at the default bundle and is replaced only by SelectFolder, after its checks pass.
   /// </summary>
@@ -132,7 +117,7 @@ internal static class Engine
   /// </summary>
   static void Check(string p)
   {
-    for (; p != null; p = Path.GetDirectoryName(p))
+    for (; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
       try
       {
         if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0)

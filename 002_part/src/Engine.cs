@@ -23,9 +23,9 @@ internal static class Engine
 
   static string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
   static string program = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-  public static readonly string standard = Path.Combine(common, @"VST3");
+  public static readonly string standard = Path.GetFullPath(Path.Combine(common, @"VST3"));
   public static string bundle = Path.Combine(standard, @"garvitra.vst3");
-  static string app = Path.Combine(program, @"garvitra\Acoustic");
+  static string app = Path.GetFullPath(Path.Combine(program, @"garvitra\Acoustic"));
   /// <summary>
   /// Must stay below app, because static initializers run in textual order and Paths reads app.
   /// </summary>
@@ -81,7 +81,7 @@ internal static class Engine
   {
     // Walks from the path up to its root. Missing parts are skipped, but any existing ancestor
     // that is a link throws.
-    for (; p != null; p = Path.GetDirectoryName(p))
+    for (; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
       try { if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new IOException(T("Путь содержит ссылку. Проверьте папку ", "The path contains a link. Check the folder ") + p); }
       catch (FileNotFoundException) { }
       catch (DirectoryNotFoundException) { }
