@@ -34,7 +34,7 @@ public class Installer : Host
   [Fact] public void StartWithInvalidSavedLocationFails()
   {
     using (var key = Registry.LocalMachine.CreateSubKey(Key)) key.SetValue("InstallLocation", At("Plugins/other"));
-    Answer(() => Call(typeof(setup::Setup), "Main"), f => Assert.True(false, "window opened"));
+    Answer(() => Call(typeof(setup::Setup), "Main"), f => Assert.Fail("window opened"));
     Assert.Equal(new[] { "Invalid install location." }, said);
     Assert.Equal(1, Environment.ExitCode);
   }
@@ -127,7 +127,7 @@ public class Installer : Host
     Assert.Equal(before, Tree());
     Answer(() => Button(w, "Install").PerformClick(), "Yes");
     Assert.StartsWith("Move the plug-in to the selected folder?", said[0]);
-    Assert.Equal(new[] { "Old", "Old/garvitra.vst3", "Old/garvitra.vst3/Contents", "Old/garvitra.vst3/Contents/notes.txt" }.Concat(Installed).OrderBy(p => p), Tree());
+    Assert.Equal(new[] { "Old", "Old/garvitra.vst3", "Old/garvitra.vst3/Contents", "Old/garvitra.vst3/Contents/notes.txt" }.Concat(Installed).OrderBy(p => p, StringComparer.Ordinal), Tree());
     Assert.Equal(2, said.Count);
   }
 
