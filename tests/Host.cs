@@ -2,6 +2,7 @@ extern alias setup;
 extern alias remove;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -42,6 +43,7 @@ public abstract class Host : IDisposable
     Directory.Delete(root, true);
   }
   protected string At(string path) { return Path.Combine(root, path.Replace('\\', '/')); }
+  protected void Link(string link, string target) { Directory.CreateDirectory(At(target)); Process.Start("ln", "-s " + At(target) + " " + At(link)).WaitForExit(); }
   protected string[] Tree() { return Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories).Select(p => p.Substring(root.Length + 1)).OrderBy(p => p, StringComparer.Ordinal).ToArray(); }
   protected static object Get(object o, string name) { return (o as Type ?? o.GetType()).GetField(name, All).GetValue(o is Type ? null : o); }
   protected static object Call(object o, string name, params object[] args) { return (o as Type ?? o.GetType()).GetMethod(name, All).Invoke(o is Type ? null : o, args); }

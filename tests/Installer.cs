@@ -1,7 +1,6 @@
 extern alias setup;
 extern alias remove;
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -17,7 +16,6 @@ public class Installer : Host
     "Plugins/garvitra.vst3/Contents/x86_64-win", "Plugins/garvitra.vst3/Contents/x86_64-win/garvitra.vst3",
     "garvitra", "garvitra/Acoustic", "garvitra/Acoustic/Credits.txt", "garvitra/Acoustic/Remove.exe" };
   static string[] Files(string bundle) { return (string[])Call(typeof(Engine), "Paths", bundle); }
-  protected void Link(string link, string target) { Directory.CreateDirectory(At(target)); Process.Start("ln", "-s " + At(target) + " " + At(link)).WaitForExit(); }
   setup::Setup Window() { var w = new setup::Setup(); w.Show(); Application.DoEvents(); return w; }
 
   [Fact] public void StartShowsSavedFolderAndLanguage()

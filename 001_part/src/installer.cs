@@ -117,7 +117,7 @@ internal static class Engine
   /// </summary>
   static void Check(string p)
   {
-    for (; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
+    for (; p != null; p = Path.GetDirectoryName(p))
       try
       {
         if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0)

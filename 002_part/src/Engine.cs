@@ -81,7 +81,7 @@ internal static class Engine
   {
     // Walks from the path up to its root. Missing parts are skipped, but any existing ancestor
     // that is a link throws.
-    for (; !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p))
+    for (; p != null; p = Path.GetDirectoryName(p))
       try { if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new IOException(T("Путь содержит ссылку. Проверьте папку ", "The path contains a link. Check the folder ") + p); }
       catch (FileNotFoundException) { }
       catch (DirectoryNotFoundException) { }
