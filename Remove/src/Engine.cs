@@ -62,15 +62,15 @@ internal static class Engine
   }
   public static void SelectFolder(string folder)
   {
-    string root = Path.GetFullPath(folder);
-    while (root.Length > Path.GetPathRoot(root).Length && root.EndsWith("\\")) root = root.TrimEnd('\\');
+    string dir = Path.GetFullPath(folder);
+    while (dir.Length > Path.GetPathRoot(dir).Length && dir.EndsWith("\\")) dir = dir.TrimEnd('\\');
     // Choosing the bundle itself counts as choosing its parent, so C:\VST3 and
     // C:\VST3\garvitra.vst3 give the same target.
-    if (Path.GetFileName(root).Equals("garvitra.vst3", StringComparison.OrdinalIgnoreCase)) root = Path.GetDirectoryName(root);
+    if (Path.GetFileName(dir).Equals("garvitra.vst3", StringComparison.OrdinalIgnoreCase)) dir = Path.GetDirectoryName(dir);
     // Walks up to the root, so D:\A.vst3\Sub is rejected too.
-    for (string check = root; check != null; check = Path.GetDirectoryName(check))
+    for (string check = dir; check != null; check = Path.GetDirectoryName(check))
       if (check.EndsWith(".vst3", StringComparison.OrdinalIgnoreCase)) throw new IOException(T("Выберите папку вне пакета VST3.", "Choose a folder outside the VST3 bundle."));
-    string target = Path.Combine(root, "garvitra.vst3");
+    string target = Path.Combine(dir, "garvitra.vst3");
     // Validation comes before assignment, so a rejected folder leaves bundle and files unchanged.
     foreach (string p in Paths(target)) Check(p);
     bundle = target;

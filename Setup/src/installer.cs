@@ -233,7 +233,7 @@ internal class Setup : Form
   Button action = new Button(), cancel = new Button();
   /// <summary>
   /// Ratio from design units (824 by 504) to pixels. OnPaint draws in design units through a
-  /// transform, and n converts control bounds.
+  /// transform, and Pixels converts control bounds.
   /// </summary>
   float scale = 1f;
   /// <summary>
@@ -287,25 +287,25 @@ internal class Setup : Form
     // working area gives min(1256/824, 648/504), so scale is about 1.286.
     using (var g = CreateGraphics())
       scale=Math.Min(g.DpiX/96f,Math.Min((Screen.PrimaryScreen.WorkingArea.Width-24)/824f,(Screen.PrimaryScreen.WorkingArea.Height-72)/504f));
-    ClientSize=new Size(n(824),n(504));BackColor=Color.FromArgb(246,242,234);
+    ClientSize=new Size(Pixels(824),Pixels(504));BackColor=Color.FromArgb(246,242,234);
     Btn(cancel,"Отмена",496,112,false);Btn(action,"Установить",620,160,true);
     Btn(russian,"РУС",380,49,false);Btn(english,"ENG",429,49,false);
-    foreach(var b in new[]{russian,english}){b.Top=n(427);b.Height=n(32);
+    foreach(var b in new[]{russian,english}){b.Top=Pixels(427);b.Height=Pixels(32);
       b.Font=new Font("Segoe UI",12f*scale,FontStyle.Bold,GraphicsUnit.Pixel);}
     russian.Click+= (o,e) => Language(true); english.Click+= (o,e) => Language(false);
     Btn(browse,"",682,98,false);Btn(reset,"",551,125,false);
-    foreach(var b in new[]{browse,reset}){b.Top=n(315);b.Height=n(31);b.ForeColor=accent;
+    foreach(var b in new[]{browse,reset}){b.Top=Pixels(315);b.Height=Pixels(31);b.ForeColor=accent;
       b.Font=new Font("Segoe UI",13f*scale,FontStyle.Bold,GraphicsUnit.Pixel);b.Cursor=Cursors.Hand;}
     browse.BackColor=Color.FromArgb(235,226,211);
     reset.Click+= (o,e) => Pick(Engine.standard);
-    browse.Click+= (o,e) => { using(var s=new FolderBrowserDialog()) {
-      s.Description=Engine.T("Выберите папку VST3. Установщик добавит garvitra.vst3.","Choose the VST3 folder. Setup will add garvitra.vst3.");
-      s.SelectedPath=Path.GetDirectoryName(Engine.bundle);
-      if(s.ShowDialog(this)==DialogResult.OK) Pick(s.SelectedPath); } };
+    browse.Click+= (o,e) => { using(var dialog=new FolderBrowserDialog()) {
+      dialog.Description=Engine.T("Выберите папку VST3. Установщик добавит garvitra.vst3.","Choose the VST3 folder. Setup will add garvitra.vst3.");
+      dialog.SelectedPath=Path.GetDirectoryName(Engine.bundle);
+      if(dialog.ShowDialog(this)==DialogResult.OK) Pick(dialog.SelectedPath); } };
     Language(Engine.ru);
     // The tooltip shows the full bundle path over the area where OnPaint draws it with an
     // ellipsis. It is set only when the text changes.
-    MouseMove+= (o,e) => { var r=new Rectangle(n(379),n(349),n(402),n(36));
+    MouseMove+= (o,e) => { var r=new Rectangle(Pixels(379),Pixels(349),Pixels(402),Pixels(36));
       var next=r.Contains(e.Location)?Engine.bundle:"";
       if(tip.GetToolTip(this)!=next)tip.SetToolTip(this,next); };
     cancel.Click+= (o,e)=>Close(); CancelButton=cancel; AcceptButton=action;
@@ -334,10 +334,10 @@ internal class Setup : Form
   /// <summary>
   /// Rounds design units to pixels; for example, 420 at scale 1.25 becomes 525.
   /// </summary>
-  int n(float x) { return (int)Math.Round(x*scale); }
+  int Pixels(float x) { return (int)Math.Round(x*scale); }
   void Btn(Button b,string s,int x,int w,bool primary)
   {
-    b.SetBounds(n(x),n(420),n(w),n(46));b.Text=s;b.FlatStyle=FlatStyle.Flat;b.FlatAppearance.BorderSize=0;
+    b.SetBounds(Pixels(x),Pixels(420),Pixels(w),Pixels(46));b.Text=s;b.FlatStyle=FlatStyle.Flat;b.FlatAppearance.BorderSize=0;
     b.BackColor=primary?accent:BackColor;b.ForeColor=primary?Color.White:ink;
     b.Font=new Font("Segoe UI",15f*scale,FontStyle.Bold,GraphicsUnit.Pixel);Controls.Add(b);
   }
